@@ -100,11 +100,6 @@ namespace UnityEngine
         {
             return instanceId;
         }
-
-        public override string ToString()
-        {
-            return (name ?? string.Empty) + " (" + GetType().FullName + ")";
-        }
     }
 
     public sealed class GameObject : Object
