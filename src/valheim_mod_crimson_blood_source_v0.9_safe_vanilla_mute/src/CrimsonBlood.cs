@@ -931,6 +931,7 @@ namespace CrimsonBlood
             if (string.IsNullOrEmpty(assetRoot) || !Directory.Exists(assetRoot))
             {
                 assetLoadSummary = "assets folder missing: " + assetRoot;
+                Logger.LogWarning("Crimson Blood: " + assetLoadSummary);
                 return false;
             }
 
