@@ -1,0 +1,222 @@
+using System.Collections.Generic;
+using BepInEx.Bootstrap;
+using CrimsonBlood.Example;
+using UnityEngine;
+using Xunit;
+
+namespace CrimsonBlood.Tests
+{
+    public class WoundMarkTests : HostTest
+    {
+        private const string Section = "6 - Hit Blood, Trails & Bandage";
+
+        [Fact]
+        public void ASlashOnTheSkinnedGreylingCutsAWoundFromItsSkinOnTheNearestBone()
+        {
+            World world = StartWorld();
+            HitData hit = world.Strike(world.Greyling, new HitData.DamageTypes { m_slash = 5f });
+            World.Run(0.2f);
+
+            string diagnostics = Diagnostics();
+            Assert.Equal(1, Counter(diagnostics, "onSkin"));
+            Assert.Equal(0, Counter(diagnostics, "flatFallback"));
+            CrimsonBloodBodyMark mark = Assert.Single(Marks(world.Greyling));
+            Assert.Equal("Hips", mark.transform.parent.name);
+            Mesh patch = mark.GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal("CrimsonBlood_SkinMark", patch.name);
+            Assert.NotEmpty(patch.triangles);
+            foreach (Vector3 vertex in patch.vertices)
+            {
+                Vector3 onBody = mark.transform.localToWorldMatrix.MultiplyPoint3x4(vertex);
+                Assert.InRange((onBody - world.Greyling.GetCenterPoint()).magnitude, 0.401f, 0.407f);
+                Assert.InRange((onBody - hit.m_point).magnitude, 0f, 0.45f);
+            }
+        }
+
+        [Fact]
+        public void ACreatureWithoutAReadableSkinGetsAFlatMarkOnItsNearestPartFacingOut()
+        {
+            World world = StartWorld();
+            Character boar = new GameObject("Boar").AddComponent<Character>();
+            boar.transform.position = new Vector3(2f, 0f, 3f);
+            Transform visual = new GameObject("Visual").transform;
+            visual.SetParent(boar.transform, false);
+            Transform body = new GameObject("Body").transform;
+            body.SetParent(visual, false);
+            body.localPosition = Vector3.up;
+            Mesh unreadable = new Mesh();
+            unreadable.name = "BoarLod";
+            body.gameObject.AddComponent<SkinnedMeshRenderer>().sharedMesh = unreadable;
+
+            HitData hit = world.Strike(boar, new HitData.DamageTypes { m_pierce = 5f });
+            string diagnostics = Diagnostics();
+
+            Assert.Equal(1, Counter(diagnostics, "flatFallback"));
+            Assert.Equal(1, Counter(diagnostics, "unreadableSkinMeshes"));
+            Assert.Contains("cannot read skinned mesh 'BoarLod' (baked mesh was empty); wound marks on it use flat quads.", Log);
+            CrimsonBloodBodyMark mark = Assert.Single(Marks(boar));
+            Assert.Same(body, mark.transform.parent);
+            Vector3 outward = (hit.m_point - boar.GetCenterPoint()).normalized;
+            Assert.True(Vector3.Dot(mark.transform.forward, outward) > 0.99f);
+            Assert.InRange((mark.transform.position - hit.m_point).magnitude, 0f, 0.08f);
+        }
+
+        [Fact]
+        public void MarksAreCappedOldestFirstFadeOutAndLeaveWithTheirCreature()
+        {
+            World.SetSetting(Section, "MaxBodyMarksPerTarget", "2");
+            World.SetSetting(Section, "BodyMarkLifetimeSeconds", "10");
+            World world = StartWorld();
+            float firstHit = Time.time;
+            for (int i = 0; i < 3; i++)
+            {
+                world.Strike(world.Greyling, new HitData.DamageTypes { m_blunt = 3f });
+                World.Run(0.1f);
+            }
+            List<CrimsonBloodBodyMark> marks = Marks(world.Greyling);
+            Assert.Equal(2, marks.Count);
+            Assert.All(marks, m => Assert.True(m.ActivatedAt > firstHit));
+
+            float fresh = Alpha(marks[0]);
+            World.Run(8.6f);
+            Assert.InRange(Alpha(marks[0]), 0.05f, fresh * 0.9f);
+            World.Run(1.5f);
+            Assert.Empty(Marks(world.Greyling));
+
+            world.Strike(world.Greyling, new HitData.DamageTypes { m_blunt = 3f });
+            Object.Destroy(world.Greyling.gameObject);
+            World.Run(0.1f);
+            Character neck = World.SpawnCreature("Neck", new Vector3(-2f, 0f, 3f));
+            world.Strike(neck, new HitData.DamageTypes { m_blunt = 3f });
+            string diagnostics = Diagnostics();
+            Assert.Equal(5, Counter(diagnostics, "bodyMarks"));
+            Assert.Equal(1, Counter(diagnostics, "destroyedPoolEntriesRecovered"));
+            Assert.Single(Marks(neck));
+        }
+
+        [Fact]
+        public void FireAndPoisonAndTheKillingBlowLeaveNoWound()
+        {
+            World world = StartWorld();
+            world.Strike(world.Greyling, new HitData.DamageTypes { m_fire = 3f });
+            World.Run(0.1f);
+            world.Strike(world.Greyling, new HitData.DamageTypes { m_poison = 3f });
+            World.Run(0.1f);
+            world.Strike(world.Greyling, new HitData.DamageTypes { m_slash = 60f });
+
+            string diagnostics = Diagnostics();
+            Assert.Equal(3, Counter(diagnostics, "VisualEvents"));
+            Assert.Equal(2, Counter(diagnostics, "bodyMarksSkippedNonPhysical"));
+            Assert.Equal(0, Counter(diagnostics, "bodyMarks"));
+        }
+
+        [Fact]
+        public void NoMarksWhenWoundBodyMarksAreOff()
+        {
+            World.SetSetting(Section, "EnableWoundBodyMarks", "false");
+            World world = StartWorld();
+            world.Strike(world.Greyling, new HitData.DamageTypes { m_slash = 5f });
+
+            string diagnostics = Diagnostics();
+            Assert.Equal(1, Counter(diagnostics, "VisualEvents"));
+            Assert.Equal(0, Counter(diagnostics, "bodyMarks"));
+        }
+
+        [Fact]
+        public void DismembermentsApiDecidesForCreaturesUntilItThrows()
+        {
+            InstallDismemberment(true);
+            World world = StartWorld();
+            Strike(world, world.Greyling, new HitData.DamageTypes { m_slash = 3f });
+            Assert.Single(Marks(world.Greyling));
+            Strike(world, world.Greyling, new HitData.DamageTypes { m_blunt = 3f });
+            Strike(world, world.Player, new HitData.DamageTypes { m_blunt = 3f });
+            Assert.Contains("Dismemberment found; its wounds replace Crimson Blood body marks", Log);
+            Strike(world, world.Greyling, new HitData.DamageTypes { m_chop = 3f });
+            Strike(world, world.Greyling, new HitData.DamageTypes { m_slash = 3f });
+
+            string diagnostics = Diagnostics();
+            Assert.Equal(2, Counter(diagnostics, "bodyMarks"));
+            Assert.Equal(3, Counter(diagnostics, "marksDeferred"));
+            Assert.Contains("bridge=fallback (API threw: no chop table)", diagnostics);
+            Assert.Single(Marks(world.Player));
+        }
+
+        [Fact]
+        public void WithoutItsApiDismembermentGetsTheSlashesAndChopsOnCreatures()
+        {
+            InstallDismemberment(false);
+            World world = StartWorld();
+            Strike(world, world.Greyling, new HitData.DamageTypes { m_slash = 3f });
+            Strike(world, world.Greyling, new HitData.DamageTypes { m_chop = 3f });
+            Strike(world, world.Greyling, new HitData.DamageTypes { m_blunt = 3f });
+
+            string diagnostics = Diagnostics();
+            Assert.Equal(1, Counter(diagnostics, "bodyMarks"));
+            Assert.Equal(2, Counter(diagnostics, "marksDeferred"));
+            Assert.Contains("Dismemberment is loaded but DismembermentApi.OwnsWoundsFor was not found", Log);
+        }
+
+        [Fact]
+        public void DeferringToDismembermentCanBeTurnedOff()
+        {
+            World.SetSetting("8 - Blood Pack", "DeferWoundMarksToDismemberment", "false");
+            InstallDismemberment(true);
+            World world = StartWorld();
+            Strike(world, world.Greyling, new HitData.DamageTypes { m_blunt = 3f });
+
+            string diagnostics = Diagnostics();
+            Assert.Equal(1, Counter(diagnostics, "bodyMarks"));
+            Assert.Equal(0, Counter(diagnostics, "marksDeferred"));
+        }
+
+        private static void InstallDismemberment(bool withApi)
+        {
+            BepInEx.PluginInfo info = new BepInEx.PluginInfo();
+            if (withApi)
+            {
+                info.Instance = new GameObject("Dismemberment").AddComponent<Dismemberment.DismembermentPlugin>();
+            }
+            Chainloader.PluginInfos[DismembermentBridge.DismembermentGuid] = info;
+        }
+
+        private static void Strike(World world, Character target, HitData.DamageTypes damage)
+        {
+            world.Strike(target, damage);
+            World.Run(0.1f);
+        }
+
+        private static List<CrimsonBloodBodyMark> Marks(Character target)
+        {
+            return new List<CrimsonBloodBodyMark>(target.gameObject.GetComponentsInChildren<CrimsonBloodBodyMark>(false));
+        }
+
+        private static float Alpha(CrimsonBloodBodyMark mark)
+        {
+            MaterialPropertyBlock block = new MaterialPropertyBlock();
+            mark.GetComponent<MeshRenderer>().GetPropertyBlock(block);
+            return block.GetColor("_Color").a;
+        }
+    }
+}
+
+namespace Dismemberment
+{
+    [BepInEx.BepInPlugin("example.valheim.dismemberment", "Dismemberment", "1.0.0")]
+    public class DismembermentPlugin : BepInEx.BaseUnityPlugin
+    {
+    }
+
+    /// <summary>A stand-in Dismemberment API: it owns blunt wounds, not slashes, and throws on chops.</summary>
+    public static class DismembermentApi
+    {
+        public static bool OwnsWoundsFor(Character target, HitData hit)
+        {
+            if (hit.m_damage.m_chop > 0f)
+            {
+                throw new System.InvalidOperationException("no chop table");
+            }
+            return hit.m_damage.m_blunt > 0f;
+        }
+    }
+}
