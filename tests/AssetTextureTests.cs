@@ -68,25 +68,17 @@ namespace CrimsonBlood.Tests
             Assert.Contains("CrimsonBloodSplat:CrimsonBlood_splat_hd", seen.Keys);
 
             Directory.Delete(Path.Combine(root, "ground_splats", "kenney_512"), true);
-            Restart("AssetRootFolder", root);
+            Reload("2 - Asset Loading", "AssetRootFolder", root);
             Assert.Contains("Crimson Blood: UseHighDefinitionGroundSplats is on but " + Path.Combine(root, "ground_splats", "kenney_512")
                 + " does not exist; using the kenney_256 splats instead.", Log);
             Assert.Contains("externalTrail=0 | externalSplat=2", Log);
 
-            Restart("AssetRootFolder", Path.Combine(root, "gone"));
+            Reload("2 - Asset Loading", "AssetRootFolder", Path.Combine(root, "gone"));
             Assert.Contains("Crimson Blood: assets folder missing: " + Path.Combine(root, "gone"), Log);
             Assert.Contains("assetMode=FALLBACK | root=" + Path.Combine(root, "gone") + " | externalBurst=0 | externalTrail=0 | externalSplat=0", Log);
 
-            Restart("UseExternalAssetTextures", "false");
+            Reload("2 - Asset Loading", "UseExternalAssetTextures", "false");
             Assert.Contains("assetMode=FALLBACK | root=not-requested | externalBurst=0", Log);
-        }
-
-        private static void Restart(string key, string value)
-        {
-            UnityEngine.Object.Destroy(CrimsonBloodPlugin.Instance.gameObject);
-            World.SetSetting("2 - Asset Loading", key, value);
-            World.LoadPlugin();
-            StandIn.Frame(World.FrameSeconds);
         }
 
         /// <summary>A heavy slash on the Greyling, then every texture the plug-in's visuals show for a second,

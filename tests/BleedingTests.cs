@@ -255,12 +255,7 @@ namespace CrimsonBlood.Tests
 
         private static HashSet<CrimsonBloodSplat> ActiveSplats()
         {
-            HashSet<CrimsonBloodSplat> active = new HashSet<CrimsonBloodSplat>();
-            foreach (CrimsonBloodSplat splat in CrimsonBloodPlugin.Instance.gameObject.GetComponentsInChildren<CrimsonBloodSplat>(false))
-            {
-                active.Add(splat);
-            }
-            return active;
+            return new HashSet<CrimsonBloodSplat>(Active<CrimsonBloodSplat>());
         }
 
         private static AudioSource Sound()

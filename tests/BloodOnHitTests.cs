@@ -270,17 +270,9 @@ namespace CrimsonBlood.Tests
             return new HitData.DamageTypes { m_slash = amount };
         }
 
-        private static T[] Active<T>()
-        {
-            return CrimsonBloodPlugin.Instance.gameObject.GetComponentsInChildren<T>(false);
-        }
-
         private static Color Tint(Component visual)
         {
-            MaterialPropertyBlock block = new MaterialPropertyBlock();
-            visual.GetComponent<MeshRenderer>().GetPropertyBlock(block);
-            Color color = block.GetColor("_Color");
-            return color;
+            return Block(visual).GetColor("_Color");
         }
 
         private static void AssertOnSurface(Component splat, Vector3 normal, float plane)
@@ -293,14 +285,6 @@ namespace CrimsonBlood.Tests
         private static BoxCollider Slab(string name, float height)
         {
             return World.AddBox(name, new Vector3(0f, height, -5f), new Vector3(8f, 0.05f, 8f));
-        }
-
-        private static void Reload(string section, string key, string value)
-        {
-            Object.Destroy(CrimsonBloodPlugin.Instance.gameObject);
-            World.SetSetting(section, key, value);
-            World.LoadPlugin();
-            StandIn.Frame(World.FrameSeconds);
         }
     }
 }

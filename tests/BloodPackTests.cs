@@ -27,7 +27,7 @@ namespace CrimsonBlood.Tests
             Assert.Contains("Crimson Blood: blood pack: PACK loaded bradatro_bloodfx_v1: 6 entries | splashes=2 | staticDecals=2 | sheets=1 | screens=1 | shader=BloodFX_PBR", Log);
 
             Hit(world.Greyling, HeavySlash, 1.3f);
-            ParticleSystem[] splashes = Splashes();
+            ParticleSystem[] splashes = Active<ParticleSystem>();
             Assert.Equal(2, splashes.Length);
             foreach (ParticleSystem splash in splashes)
             {
@@ -35,11 +35,11 @@ namespace CrimsonBlood.Tests
                 Assert.True(Vector3.Dot(splash.transform.forward, Vector3.forward) > 0.8f);
                 Assert.InRange(splash.transform.localScale.x, 2.4f, 3f);
             }
-            Assert.Empty(Manager().GetComponentsInChildren<CrimsonBloodBurst>(false));
+            Assert.Empty(Active<CrimsonBloodBurst>());
             World.Run(0.2f);
-            Assert.Single(Splashes());
+            Assert.Single(Active<ParticleSystem>());
             World.Run(0.3f);
-            Assert.Empty(Splashes());
+            Assert.Empty(Active<ParticleSystem>());
 
             Hit(world.Greyling, HeavySlash, 0.2f);
             Hit(world.Greyling, HeavySlash, 0f);
@@ -54,12 +54,12 @@ namespace CrimsonBlood.Tests
             world = StartWorld();
             Assert.Contains("Crimson Blood: blood pack: off (UseBloodPack = false)", Log);
             Hit(world.Greyling, HeavySlash, 0f);
-            Assert.NotEmpty(Manager().GetComponentsInChildren<CrimsonBloodBurst>(false));
+            Assert.NotEmpty(Active<CrimsonBloodBurst>());
 
-            Restart("UseBloodPack", "true");
+            Reload(Section, "UseBloodPack", "true");
             Assert.Contains("Crimson Blood: blood pack: bundle unavailable (unreadable: bradatro_bloodfx_v1)", Log);
             Hit(world.Greyling, Kill, 0f);
-            Assert.Empty(Splashes());
+            Assert.Empty(Active<ParticleSystem>());
             Assert.Contains("killPools=off", Diagnostics());
         }
 
@@ -74,7 +74,7 @@ namespace CrimsonBlood.Tests
             Assert.Equal("CrimsonBlood_AssetQuad 0.34,0.02,0.03 0", Looks<CrimsonBloodBodyMark>(world.Greyling.gameObject));
 
             World.SetSetting(Section, "PackBodyMarks", "true");
-            Restart("PackSurfaceDecals", "false");
+            Reload(Section, "PackSurfaceDecals", "false");
             Character skeleton = World.SpawnCreature("Skeleton", new Vector3(1f, 0f, 3f));
             Hit(skeleton, HeavySlash, 1f);
             Assert.Equal("CrimsonBlood_BP_Decal_ 0.19,0.03,0.03 1", Looks<CrimsonBloodBodyMark>(skeleton.gameObject));
@@ -182,9 +182,9 @@ namespace CrimsonBlood.Tests
             Assert.Contains("PACK loaded bradatro_bloodfx_v1: 4 entries | splashes=1 | staticDecals=1 | sheets=1 | screens=0 | shader=BloodFX_PBR", Log);
 
             Hit(world.Greyling, HeavySlash, 1.6f);
-            Assert.NotEmpty(Splashes());
+            Assert.NotEmpty(Active<ParticleSystem>());
             World.Run(0.3f);
-            Assert.Empty(Splashes());
+            Assert.Empty(Active<ParticleSystem>());
             Hit(world.Greyling, Kill, 0.6f);
             Assert.Equal("CrimsonBlood_PoolCell_35", Pool().sharedMesh.name);
         }
@@ -197,22 +197,9 @@ namespace CrimsonBlood.Tests
             World.Run(Mathf.Max(seconds, World.FrameSeconds));
         }
 
-        private static ParticleSystem[] Splashes()
-        {
-            return Manager().GetComponentsInChildren<ParticleSystem>(false);
-        }
-
         private static GameObject Manager()
         {
             return CrimsonBloodPlugin.Instance.gameObject;
-        }
-
-        private static void Restart(string key, string value)
-        {
-            UnityEngine.Object.Destroy(Manager());
-            World.SetSetting(Section, key, value);
-            World.LoadPlugin();
-            StandIn.Frame(World.FrameSeconds);
         }
 
         private static MeshFilter Pool()
@@ -229,14 +216,12 @@ namespace CrimsonBlood.Tests
 
         private static float Opacity(Component visual)
         {
-            MaterialPropertyBlock block = new MaterialPropertyBlock();
-            visual.GetComponent<Renderer>().GetPropertyBlock(block);
-            return block.GetFloat("_Opacity");
+            return Block(visual).GetFloat("_Opacity");
         }
 
         private static CanvasGroup Screen()
         {
-            foreach (CanvasGroup group in Manager().GetComponentsInChildren<CanvasGroup>(false))
+            foreach (CanvasGroup group in Active<CanvasGroup>())
             {
                 if (group.alpha > 0f)
                 {

@@ -69,6 +69,29 @@ namespace CrimsonBlood.Tests
             return int.Parse(match.Groups[1].Value);
         }
 
+        /// <summary>Restarts the plug-in with one setting edited, as a user does between two game starts.</summary>
+        protected static void Reload(string section, string key, string value)
+        {
+            UnityEngine.Object.Destroy(CrimsonBloodPlugin.Instance.gameObject);
+            World.SetSetting(section, key, value);
+            World.LoadPlugin();
+            StandIn.Frame(World.FrameSeconds);
+        }
+
+        /// <summary>The plug-in's active visuals of one kind.</summary>
+        protected static T[] Active<T>()
+        {
+            return CrimsonBloodPlugin.Instance.gameObject.GetComponentsInChildren<T>(false);
+        }
+
+        /// <summary>What a visual's renderer was last told in its property block.</summary>
+        protected static MaterialPropertyBlock Block(Component visual)
+        {
+            MaterialPropertyBlock block = new MaterialPropertyBlock();
+            visual.GetComponent<Renderer>().GetPropertyBlock(block);
+            return block;
+        }
+
         /// <summary>The plug-in loaded as BepInEx loads it, and a world started around the local player.</summary>
         protected static World StartWorld()
         {

@@ -193,9 +193,7 @@ namespace CrimsonBlood.Tests
 
         private static float Alpha(CrimsonBloodBodyMark mark)
         {
-            MaterialPropertyBlock block = new MaterialPropertyBlock();
-            mark.GetComponent<MeshRenderer>().GetPropertyBlock(block);
-            return block.GetColor("_Color").a;
+            return Block(mark).GetColor("_Color").a;
         }
     }
 }
