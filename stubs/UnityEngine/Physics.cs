@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction
     {
-        UseGlobal = 0,
         Ignore = 1
     }
 
