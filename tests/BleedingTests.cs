@@ -188,19 +188,9 @@ namespace CrimsonBlood.Tests
         }
 
         [Fact]
-        public void ASwordHitOnThePlayerPlaysTheSwordClip()
-        {
-            World world = StartWorld();
-            world.Strike(world.Player, new HitData.DamageTypes { m_slash = 5f }, Skills.SkillType.Swords);
-
-            Assert.Equal(new[] { new KeyValuePair<string, float>("CrimsonBlood_SwordHit", 0.9f) }, Sound().Played);
-            Assert.Equal(1, Counter(Diagnostics(), "playerHitSoundsPlayed"));
-        }
-
-        [Fact]
         public void HitSoundsFollowTheSkillKeepTheirGapAndAMissingFileIsLogged()
         {
-            World.SetSetting(Section, "SwordHitSoundFile", "missing.mp3");
+            World.SetSetting(Section, "AxeHitSoundFile", "missing.mp3");
             World.LoadPlugin();
             World world = World.Start();
             // Before the first frame the clips are still loading: this hit plays nothing.
@@ -210,16 +200,16 @@ namespace CrimsonBlood.Tests
             Assert.Contains("[Warning:Crimson Blood] Crimson Blood: audio file not found at " + missing, Log);
 
             world.Strike(world.Player, new HitData.DamageTypes { m_slash = 5f }, Skills.SkillType.Swords);
+            World.Run(0.2f);
+            // The axe clip is missing: that hit plays nothing and starts no gap, the next arrow does.
             world.Strike(world.Player, new HitData.DamageTypes { m_chop = 5f }, Skills.SkillType.Axes);
             world.Strike(world.Player, new HitData.DamageTypes { m_pierce = 5f }, Skills.SkillType.Bows);
-            World.Run(0.2f);
             world.Strike(world.Player, new HitData.DamageTypes { m_pierce = 5f }, Skills.SkillType.Bows);
-            World.Run(0.2f);
             world.Strike(world.Player, new HitData.DamageTypes { m_blunt = 5f }, Skills.SkillType.Clubs);
 
             List<KeyValuePair<string, float>> played = Sound().Played;
             Assert.Equal(2, played.Count);
-            Assert.Equal("CrimsonBlood_AxeHit", played[0].Key);
+            Assert.Equal(new KeyValuePair<string, float>("CrimsonBlood_SwordHit", 0.9f), played[0]);
             Assert.Equal("CrimsonBlood_ArrowHit", played[1].Key);
             Assert.Equal(3, Counter(Diagnostics(), "playerHitSoundsSkipped"));
         }

@@ -76,6 +76,16 @@ namespace CrimsonBlood.Tests
             List<CrimsonBloodBodyMark> marks = Marks(world.Greyling);
             Assert.Equal(2, marks.Count);
             Assert.All(marks, m => Assert.True(m.ActivatedAt > firstHit));
+            // A heavy slash cuts two marks: the cap is passed by that one at most, and every mark dropped is taken off.
+            float firstSlash = Time.time;
+            for (int i = 0; i < 2; i++)
+            {
+                world.Strike(world.Greyling, new HitData.DamageTypes { m_slash = 9f });
+                World.Run(0.1f);
+                Assert.Equal(3, Marks(world.Greyling).Count);
+            }
+            marks = Marks(world.Greyling);
+            Assert.All(marks, m => Assert.True(m.ActivatedAt >= firstSlash));
 
             float fresh = Alpha(marks[0]);
             World.Run(8.6f);
@@ -89,7 +99,7 @@ namespace CrimsonBlood.Tests
             Character neck = World.SpawnCreature("Neck", new Vector3(-2f, 0f, 3f));
             world.Strike(neck, new HitData.DamageTypes { m_blunt = 3f });
             string diagnostics = Diagnostics();
-            Assert.Equal(5, Counter(diagnostics, "bodyMarks"));
+            Assert.Equal(9, Counter(diagnostics, "bodyMarks"));
             Assert.Equal(1, Counter(diagnostics, "destroyedPoolEntriesRecovered"));
             Assert.Single(Marks(neck));
         }

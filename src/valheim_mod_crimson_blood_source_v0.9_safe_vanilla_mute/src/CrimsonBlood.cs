@@ -1373,7 +1373,7 @@ namespace CrimsonBlood
                     if (marks[i] != null && marks[i].ActivatedAt < oldest.ActivatedAt) oldest = marks[i];
                 if (oldest != null) oldest.Deactivate();
                 CleanupBodyMarkList(marks);
-                if (marks.Count >= maximum && marks.Count > 0) marks.RemoveAt(0);
+                marks.Remove(oldest);
             }
             bool hasSkinSurface = PrepareSkinSurface(target, impactPoint);
             int count = severity >= 0.55f ? 2 : 1;
