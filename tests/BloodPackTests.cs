@@ -120,7 +120,7 @@ namespace CrimsonBlood.Tests
             Hit(world.Greyling, Kill, 1f);
             Assert.Contains("Crimson Blood: The Dead Remain found; kill pools last as long as their carcass has flesh on it.", Log);
 
-            DeadRemainApi.Report("carcass", new Vector3(0.5f, 0.3f, 3f));
+            Carcass carcass = DeadRemainApi.Report(new Vector3(0.5f, 0.3f, 3f));
             World.Run(0.5f);
             world.Net.SetNetTime(killed + 5 * 1200);
             World.Run(0.5f);
@@ -128,7 +128,7 @@ namespace CrimsonBlood.Tests
             Assert.True(pool.gameObject.activeSelf);
             Assert.Equal(1f, Opacity(pool));
 
-            DeadRemainApi.Stage = 2;
+            carcass.Stage = 2;
             World.Run(15f);
             Assert.InRange(Opacity(pool), 0.45f, 0.56f);
             World.Run(16f);
@@ -246,40 +246,5 @@ namespace CrimsonBlood.Tests
             }
             return string.Join("; ", looks);
         }
-    }
-}
-
-namespace TheDeadRemain
-{
-    /// <summary>The Dead Remain's API as Crimson Blood binds it.</summary>
-    public static class DeadRemainApi
-    {
-        public static int Stage;
-        private static Vector3 center;
-
-        public static event Action<object> CarcassCreated;
-
-        public static bool TryGetCarcassCenter(object carcass, out Vector3 result)
-        {
-            result = center;
-            return true;
-        }
-
-        public static int GetStage(object carcass)
-        {
-            return Stage;
-        }
-
-        internal static void Report(object carcass, Vector3 at)
-        {
-            center = at;
-            Stage = 0;
-            CarcassCreated(carcass);
-        }
-    }
-
-    [BepInPlugin("example.valheim.thedeadremain", "The Dead Remain", "1.0.0")]
-    public class DeadRemainPlugin : BaseUnityPlugin
-    {
     }
 }

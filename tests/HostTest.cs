@@ -40,6 +40,7 @@ namespace CrimsonBlood.Tests
             ResetStatics(typeof(BloodFxBundle));
             ResetStatics(typeof(DismembermentBridge));
             ResetStatics(typeof(DeadRemainBridge));
+            ResetStatics(typeof(TheDeadRemain.DeadRemainApi));
         }
 
         public void Dispose()

@@ -133,29 +133,45 @@ namespace CrimsonBlood.Tests
         }
 
         [Fact]
-        public void DismembermentsApiDecidesForCreaturesUntilItThrows()
+        public void DismembermentsApiDecidesWhichWoundsOnCreaturesAreItsOwn()
         {
-            InstallDismemberment(true);
+            InstallDismemberment(new GameObject("Dismemberment").AddComponent<Dismemberment.DismembermentPlugin>());
             World world = StartWorld();
             Strike(world, world.Greyling, new HitData.DamageTypes { m_slash = 3f });
-            Assert.Single(Marks(world.Greyling));
+            Assert.Empty(Marks(world.Greyling));
+            // Mostly blunt, so not a cut by Crimson Blood's own rule, but the API owns any slash.
+            Strike(world, world.Greyling, new HitData.DamageTypes { m_blunt = 3f, m_slash = 1f });
             Strike(world, world.Greyling, new HitData.DamageTypes { m_blunt = 3f });
-            Strike(world, world.Player, new HitData.DamageTypes { m_blunt = 3f });
+            Strike(world, world.Player, new HitData.DamageTypes { m_slash = 3f });
             Assert.Contains("Dismemberment found; its wounds replace Crimson Blood body marks", Log);
-            Strike(world, world.Greyling, new HitData.DamageTypes { m_chop = 3f });
-            Strike(world, world.Greyling, new HitData.DamageTypes { m_slash = 3f });
 
             string diagnostics = Diagnostics();
             Assert.Equal(2, Counter(diagnostics, "bodyMarks"));
-            Assert.Equal(3, Counter(diagnostics, "marksDeferred"));
-            Assert.Contains("bridge=fallback (API threw: no chop table)", diagnostics);
+            Assert.Equal(2, Counter(diagnostics, "marksDeferred"));
+            Assert.Single(Marks(world.Greyling));
             Assert.Single(Marks(world.Player));
+        }
+
+        [Fact]
+        public void WhenDismembermentsApiThrowsItGetsTheSlashesAndChopsFromThenOn()
+        {
+            InstallDismemberment(new GameObject("Dismemberment").AddComponent<Dismemberment.ThrowingDismembermentPlugin>());
+            World world = StartWorld();
+            Strike(world, world.Greyling, new HitData.DamageTypes { m_slash = 3f });
+            Strike(world, world.Greyling, new HitData.DamageTypes { m_blunt = 3f });
+            Strike(world, world.Greyling, new HitData.DamageTypes { m_chop = 3f });
+
+            string diagnostics = Diagnostics();
+            Assert.Equal(1, Counter(diagnostics, "bodyMarks"));
+            Assert.Equal(2, Counter(diagnostics, "marksDeferred"));
+            Assert.Contains("bridge=fallback (API threw: no wound table)", diagnostics);
+            Assert.Contains("Dismemberment API threw (no wound table); deferring Slash/Chop wounds to it from now on.", Log);
         }
 
         [Fact]
         public void WithoutItsApiDismembermentGetsTheSlashesAndChopsOnCreatures()
         {
-            InstallDismemberment(false);
+            InstallDismemberment(null);
             World world = StartWorld();
             Strike(world, world.Greyling, new HitData.DamageTypes { m_slash = 3f });
             Strike(world, world.Greyling, new HitData.DamageTypes { m_chop = 3f });
@@ -171,23 +187,18 @@ namespace CrimsonBlood.Tests
         public void DeferringToDismembermentCanBeTurnedOff()
         {
             World.SetSetting("8 - Blood Pack", "DeferWoundMarksToDismemberment", "false");
-            InstallDismemberment(true);
+            InstallDismemberment(new GameObject("Dismemberment").AddComponent<Dismemberment.DismembermentPlugin>());
             World world = StartWorld();
-            Strike(world, world.Greyling, new HitData.DamageTypes { m_blunt = 3f });
+            Strike(world, world.Greyling, new HitData.DamageTypes { m_slash = 3f });
 
             string diagnostics = Diagnostics();
             Assert.Equal(1, Counter(diagnostics, "bodyMarks"));
             Assert.Equal(0, Counter(diagnostics, "marksDeferred"));
         }
 
-        private static void InstallDismemberment(bool withApi)
+        private static void InstallDismemberment(BepInEx.BaseUnityPlugin instance)
         {
-            BepInEx.PluginInfo info = new BepInEx.PluginInfo();
-            if (withApi)
-            {
-                info.Instance = new GameObject("Dismemberment").AddComponent<Dismemberment.DismembermentPlugin>();
-            }
-            Chainloader.PluginInfos[DismembermentBridge.DismembermentGuid] = info;
+            Chainloader.PluginInfos[DismembermentBridge.DismembermentGuid] = new BepInEx.PluginInfo { Instance = instance };
         }
 
         private static void Strike(World world, Character target, HitData.DamageTypes damage)
@@ -210,21 +221,17 @@ namespace CrimsonBlood.Tests
 
 namespace Dismemberment
 {
-    [BepInEx.BepInPlugin("example.valheim.dismemberment", "Dismemberment", "1.0.0")]
-    public class DismembermentPlugin : BepInEx.BaseUnityPlugin
+    /// <summary>An error-path fake: its assembly's DismembermentApi throws on every hit.</summary>
+    [BepInEx.BepInPlugin("example.valheim.dismemberment", "Dismemberment", "0.1.0")]
+    public class ThrowingDismembermentPlugin : BepInEx.BaseUnityPlugin
     {
     }
 
-    /// <summary>A stand-in Dismemberment API: it owns blunt wounds, not slashes, and throws on chops.</summary>
     public static class DismembermentApi
     {
         public static bool OwnsWoundsFor(Character target, HitData hit)
         {
-            if (hit.m_damage.m_chop > 0f)
-            {
-                throw new System.InvalidOperationException("no chop table");
-            }
-            return hit.m_damage.m_blunt > 0f;
+            throw new System.InvalidOperationException("no wound table");
         }
     }
 }
