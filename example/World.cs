@@ -32,14 +32,21 @@ namespace CrimsonBlood.Example
             return plugin;
         }
 
-        /// <summary>As Valheim does when a world starts: the network clock, the day length, a main camera,
-        /// ground and a stone wall, the local player at the origin and a Greyling 3 m in front of it.</summary>
+        /// <summary>As Valheim does when a world starts: the network clock, the day length, the HUD under its
+        /// screen-space canvas, a main camera, ground and a stone wall, the local player at the origin and a
+        /// Greyling 3 m in front of it.</summary>
         public static World Start()
         {
             World world = new World();
             world.Root = new GameObject("_GameMain");
             world.Net = world.Root.AddComponent<ZNet>();
             world.Root.AddComponent<EnvMan>();
+            GameObject gui = new GameObject("GUI");
+            gui.transform.SetParent(world.Root.transform, false);
+            gui.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            GameObject hud = new GameObject("hud");
+            hud.transform.SetParent(gui.transform, false);
+            hud.AddComponent<Hud>();
             GameObject camera = new GameObject("Main Camera");
             camera.transform.position = new Vector3(0f, 1.8f, -2f);
             world.Camera = camera.AddComponent<Camera>();

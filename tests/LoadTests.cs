@@ -81,6 +81,7 @@ namespace CrimsonBlood.Tests
             {
                 Assert.Contains(line, diagnostics);
             }
+            Assert.Contains("ScreenBloodCanvas: Hud root canvas 'GUI' renderMode=ScreenSpaceOverlay sortingOrder=0", diagnostics);
             Assert.Contains("Crimson Blood: cleared recent event diagnostics.", Log);
         }
 

@@ -1,5 +1,6 @@
-// Stand-in for BepInEx.Configuration: a ConfigFile that reads the values already in its .cfg file and
-// writes every bound setting back with its description, type, default and range comments.
+// Stand-in for BepInEx.Configuration: a ConfigFile that reads the values already in its .cfg file, clamps
+// them into their acceptable range, and writes every bound setting back with its description, type,
+// default and range comments.
 // Supported types: bool, int, float, string, KeyCode and Color (as RRGGBBAA hex).
 using System;
 using System.Collections.Generic;
@@ -69,6 +70,10 @@ namespace BepInEx.Configuration
                 {
                     value = defaultValue;
                 }
+            }
+            if (configDescription.AcceptableValues != null)
+            {
+                value = (T)configDescription.AcceptableValues.Clamp(value);
             }
             ConfigEntry<T> entry = new ConfigEntry<T>(section, key, defaultValue, value, configDescription);
             entries.Add(entry);
@@ -223,9 +228,11 @@ namespace BepInEx.Configuration
     public abstract class AcceptableValueBase
     {
         internal abstract string Describe();
+
+        internal abstract object Clamp(object value);
     }
 
-    public class AcceptableValueRange<T> : AcceptableValueBase
+    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
         private readonly T min;
         private readonly T max;
@@ -239,6 +246,16 @@ namespace BepInEx.Configuration
         internal override string Describe()
         {
             return "From " + ConfigFile.Format(min) + " to " + ConfigFile.Format(max);
+        }
+
+        internal override object Clamp(object value)
+        {
+            T typed = (T)value;
+            if (typed.CompareTo(min) < 0)
+            {
+                return min;
+            }
+            return typed.CompareTo(max) > 0 ? max : typed;
         }
     }
 }

@@ -288,6 +288,19 @@ public class MessageHud
 public class Hud : MonoBehaviour
 {
     public static Hud instance;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
 }
 
 // The UI-focus checks. The host sets what has focus or is open.
