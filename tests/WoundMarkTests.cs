@@ -152,10 +152,12 @@ namespace CrimsonBlood.Tests
             Assert.Single(Marks(world.Player));
         }
 
-        [Fact]
-        public void WhenDismembermentsApiThrowsItGetsTheSlashesAndChopsFromThenOn()
+        [Theory]
+        [InlineData(true, "fallback (API threw: no wound table)", "Dismemberment API threw (no wound table); deferring Slash/Chop wounds to it from now on.")]
+        [InlineData(false, "fallback (Slash/Chop rule; DismembermentApi not found)", "Dismemberment is loaded but DismembermentApi.OwnsWoundsFor was not found")]
+        public void WhenDismembermentsApiThrowsOrIsMissingItGetsTheSlashesAndChopsOnCreatures(bool throwing, string bridge, string warning)
         {
-            InstallDismemberment(new GameObject("Dismemberment").AddComponent<Dismemberment.ThrowingDismembermentPlugin>());
+            InstallDismemberment(throwing ? new GameObject("Dismemberment").AddComponent<Dismemberment.ThrowingDismembermentPlugin>() : null);
             World world = StartWorld();
             Strike(world, world.Greyling, new HitData.DamageTypes { m_slash = 3f });
             Strike(world, world.Greyling, new HitData.DamageTypes { m_blunt = 3f });
@@ -164,23 +166,8 @@ namespace CrimsonBlood.Tests
             string diagnostics = Diagnostics();
             Assert.Equal(1, Counter(diagnostics, "bodyMarks"));
             Assert.Equal(2, Counter(diagnostics, "marksDeferred"));
-            Assert.Contains("bridge=fallback (API threw: no wound table)", diagnostics);
-            Assert.Contains("Dismemberment API threw (no wound table); deferring Slash/Chop wounds to it from now on.", Log);
-        }
-
-        [Fact]
-        public void WithoutItsApiDismembermentGetsTheSlashesAndChopsOnCreatures()
-        {
-            InstallDismemberment(null);
-            World world = StartWorld();
-            Strike(world, world.Greyling, new HitData.DamageTypes { m_slash = 3f });
-            Strike(world, world.Greyling, new HitData.DamageTypes { m_chop = 3f });
-            Strike(world, world.Greyling, new HitData.DamageTypes { m_blunt = 3f });
-
-            string diagnostics = Diagnostics();
-            Assert.Equal(1, Counter(diagnostics, "bodyMarks"));
-            Assert.Equal(2, Counter(diagnostics, "marksDeferred"));
-            Assert.Contains("Dismemberment is loaded but DismembermentApi.OwnsWoundsFor was not found", Log);
+            Assert.Contains("bridge=" + bridge, diagnostics);
+            Assert.Contains(warning, Log);
         }
 
         [Fact]
