@@ -364,7 +364,7 @@ namespace CrimsonBlood
                     Vector3 direction = velocity / speed;
                     float screenX = Vector3.Dot(direction, camera.transform.right);
                     float screenY = Vector3.Dot(direction, camera.transform.up);
-                    alignedRotation += Mathf.Atan2(screenY, screenX) * Mathf.Rad2Deg - 90f;
+                    alignedRotation = 90f - Mathf.Atan2(screenY, screenX) * Mathf.Rad2Deg;
                 }
             }
             transform.rotation = facing * Quaternion.Euler(0f, 0f, alignedRotation);
@@ -558,7 +558,7 @@ namespace CrimsonBlood
                     Vector3 direction = velocity / speed;
                     float screenX = Vector3.Dot(direction, camera.transform.right);
                     float screenY = Vector3.Dot(direction, camera.transform.up);
-                    alignedRotation += Mathf.Atan2(screenY, screenX) * Mathf.Rad2Deg - 90f;
+                    alignedRotation = 90f - Mathf.Atan2(screenY, screenX) * Mathf.Rad2Deg;
                 }
             }
             transform.rotation = facing * Quaternion.Euler(0f, 0f, alignedRotation);

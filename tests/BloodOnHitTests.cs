@@ -21,6 +21,8 @@ namespace CrimsonBlood.Tests
 
             Assert.Equal(26, droplets.Length);
             Assert.All(droplets, d => Assert.Equal(CrimsonBloodPlugin.RedBloodColor, Tint(d)));
+            AssertStretchedAlongTheirFlight(world.Camera.transform, Active<CrimsonBloodStreak>());
+            AssertStretchedAlongTheirFlight(world.Camera.transform, droplets);
             string diagnostics = Diagnostics();
             Assert.Contains("[Info   :Crimson Blood] Crimson Blood SPAWN target=Greyling loss=12 category=Slash lethal=False burst=3 streaks=5 droplets=26", Log);
             Assert.Equal(1, Counter(diagnostics, "VisualEvents"));
@@ -237,6 +239,12 @@ namespace CrimsonBlood.Tests
             CrimsonBloodSplat[] splats = Active<CrimsonBloodSplat>();
             Assert.Equal(6, splats.Length);
             Assert.All(splats, s => Assert.True(s.ActivatedAt > struck, s.name));
+
+            // A cap below the pre-warmed pool holds too.
+            Reload("3 - Safety Pools", "SurfaceSplatPoolSize", "160");
+            world.Strike(world.Greyling, Slash(12f));
+            World.Run(2f);
+            Assert.Equal(6, Active<CrimsonBloodSplat>().Length);
         }
 
         [Fact]
@@ -279,6 +287,28 @@ namespace CrimsonBlood.Tests
         {
             Assert.Equal(plane, Vector3.Dot(splat.transform.position, normal), 3);
             Assert.Equal(1f, Vector3.Dot(splat.transform.forward, normal), 3);
+        }
+
+        // Streaks and droplets are long along their local up: on screen, that is the way they fly.
+        private static void AssertStretchedAlongTheirFlight(Transform camera, Component[] visuals)
+        {
+            Assert.NotEmpty(visuals);
+            Vector3[] before = new Vector3[visuals.Length];
+            for (int i = 0; i < visuals.Length; i++)
+            {
+                before[i] = visuals[i].transform.position;
+            }
+            StandIn.Frame(World.FrameSeconds);
+            for (int i = 0; i < visuals.Length; i++)
+            {
+                Vector3 flight = (visuals[i].transform.position - before[i]).normalized;
+                Vector3 up = visuals[i].transform.up;
+                float flightX = Vector3.Dot(flight, camera.right), flightY = Vector3.Dot(flight, camera.up);
+                float upX = Vector3.Dot(up, camera.right), upY = Vector3.Dot(up, camera.up);
+                float cosine = (flightX * upX + flightY * upY)
+                    / Mathf.Sqrt((flightX * flightX + flightY * flightY) * (upX * upX + upY * upY));
+                Assert.True(cosine > 0.999f, visuals[i].name + " cosine " + cosine);
+            }
         }
 
         // A thin plank over the ground where the spray of a creature at (0, 0, -3) falls.

@@ -47,6 +47,11 @@ namespace CrimsonBlood.Tests
             Mesh unreadable = new Mesh();
             unreadable.name = "BoarLod";
             body.gameObject.AddComponent<SkinnedMeshRenderer>().sharedMesh = unreadable;
+            // A part the creature hides, nearer the hit than its body, is no place for a mark.
+            Transform saddle = new GameObject("Saddle").transform;
+            saddle.SetParent(visual, false);
+            saddle.localPosition = new Vector3(-0.2f, 1f, -0.3f);
+            saddle.gameObject.SetActive(false);
 
             HitData hit = world.Strike(boar, new HitData.DamageTypes { m_pierce = 5f });
             string diagnostics = Diagnostics();

@@ -1070,7 +1070,7 @@ namespace CrimsonBlood
             int burstCount = Mathf.Clamp(burstPoolSize.Value, MinimumPoolSize, 48);
             int streakCount = Mathf.Clamp(streakPoolSize.Value, MinimumPoolSize, 48);
             int dropletCount = Mathf.Clamp(dropletPoolSize.Value, MinimumPoolSize, MaximumPoolSize);
-            int splatCount = Mathf.Clamp(splatPoolSize.Value, MinimumPoolSize, MaximumPoolSize);
+            int splatCount = Mathf.Clamp(Mathf.Min(splatPoolSize.Value, maximumPersistentSurfaceSplats.Value), MinimumPoolSize, MaximumPoolSize);
             int bodyMarkCount = Mathf.Clamp(maxBodyMarksPerTarget.Value * 8, 4, 96);
             for (int i = 0; i < burstCount; i++) CreateBurstPoolObject(i);
             for (int i = 0; i < streakCount; i++) CreateStreakPoolObject(i);
@@ -1432,7 +1432,7 @@ namespace CrimsonBlood
             GameObject visual = target.GetVisual();
             Transform visualTransform = visual != null ? visual.transform : target.transform;
             bodyMarkParentScratch.Clear();
-            visualTransform.GetComponentsInChildren<Transform>(true, bodyMarkParentScratch);
+            visualTransform.GetComponentsInChildren<Transform>(false, bodyMarkParentScratch);
             modOwnedSubtrees.Clear();
             for (int i = 0; i < bodyMarkParentScratch.Count; i++)
             {
