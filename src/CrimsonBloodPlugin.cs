@@ -9,7 +9,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Networking;
-using Object = UnityEngine.Object;
 
 namespace CrimsonBlood
 {
@@ -39,7 +38,7 @@ namespace CrimsonBlood
             get
             {
                 EnvMan env = EnvMan.instance;
-                return ((Object)env != null && env.m_dayLengthSec > 0L)
+                return (env != null && env.m_dayLengthSec > 0L)
                     ? env.m_dayLengthSec
                     : DefaultValheimRealSecondsPerDay;
             }
@@ -1071,7 +1070,7 @@ namespace CrimsonBlood
             int streakCount = Mathf.Clamp(streakPoolSize.Value, MinimumPoolSize, 48);
             int dropletCount = Mathf.Clamp(dropletPoolSize.Value, MinimumPoolSize, MaximumPoolSize);
             int splatCount = Mathf.Clamp(Mathf.Min(splatPoolSize.Value, maximumPersistentSurfaceSplats.Value), MinimumPoolSize, MaximumPoolSize);
-            int bodyMarkCount = Mathf.Clamp(maxBodyMarksPerTarget.Value * 8, 4, 96);
+            int bodyMarkCount = Mathf.Clamp(maxBodyMarksPerTarget.Value * 8, MinimumPoolSize, 96);
             for (int i = 0; i < burstCount; i++) CreateBurstPoolObject(i);
             for (int i = 0; i < streakCount; i++) CreateStreakPoolObject(i);
             for (int i = 0; i < dropletCount; i++) CreateDropletPoolObject(i);
@@ -2704,7 +2703,7 @@ namespace CrimsonBlood
             Logger.LogInfo("  Dismemberment: loaded=" + DismembermentBridge.IsLoaded() + " | bridge=" + DismembermentBridge.Status
                 + " | deferWoundMarks=" + PackConfig.DeferToDismemberment + " | marksDeferred=" + bodyMarksDeferredToDismemberment);
             Logger.LogInfo("  TheDeadRemain: loaded=" + DeadRemainBridge.IsLoaded() + " | bridge=" + DeadRemainBridge.Status);
-            Logger.LogInfo("  PlayerBleed: minimumLossToStart=" + ((playerBleedMinimumHealthLoss == null) ? 15f : playerBleedMinimumHealthLoss.Value).ToString("0.##")
+            Logger.LogInfo("  PlayerBleed: minimumLossToStart=" + (playerBleedMinimumHealthLoss == null ? 15f : playerBleedMinimumHealthLoss.Value).ToString("0.##")
                 + " | startsRefused=" + playerBleedStartsRefused + " | ticks=" + playerBleedDamageTicks
                 + " | tickHitsIgnored=" + bleedTickHitsIgnored + " | bodyMarksSkippedNonPhysical=" + bodyMarksSkippedNonPhysical
                 + " | worldExitCleanups=" + worldExitCleanups);

@@ -192,7 +192,7 @@ namespace CrimsonBlood
                 ? worldNow + pool.WorldLifetime
                 : 0d;
             // A spawn that cannot see the world clock still fades, just on a compressed real-time schedule.
-            pool.RealLifetime = Mathf.Max(8f, lifetimeDays * 1800f);
+            pool.RealLifetime = Mathf.Max(8f, lifetimeDays * CrimsonBloodPlugin.DefaultValheimRealSecondsPerDay);
             pool.RealExpiry = Time.time + pool.RealLifetime;
 
             pool.Point = point;

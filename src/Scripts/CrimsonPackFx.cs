@@ -599,7 +599,7 @@ namespace CrimsonBlood
                 return;
             }
             float intensity = Mathf.Clamp01(PackConfig.ScreenIntensity
-                                            * (SplashTailSeconds + 6f * healthLoss / Mathf.Max(1f, maxHealth)));
+                                            * (0.25f + 6f * healthLoss / Mathf.Max(1f, maxHealth)));
             screen.Flash(intensity, PackConfig.ScreenFadeSeconds);
             ScreenFlashes++;
         }
@@ -742,7 +742,7 @@ namespace CrimsonBlood
                 Canvas root0 = root.rootCanvas != null ? root.rootCanvas : root;
                 return "Hud root canvas '" + root0.name + "' renderMode=" + root0.renderMode
                        + " sortingOrder=" + root0.sortingOrder
-                       + " (screen blood: ScreenSpaceOverlay, sortingOrder=" + (-10) + ")";
+                       + " (screen blood: ScreenSpaceOverlay, sortingOrder=" + PackScreenBlood.CanvasSortingOrder + ")";
             }
             catch (Exception exception)
             {
