@@ -44,7 +44,7 @@ namespace CrimsonBlood
             }
         }
 
-        /// <summary>FadeInSec window: 1/40th of a full-duration mark's lifetime, never below 30 seconds.</summary>
+        /// <summary>Fade-out window: 1/40th of a full-duration mark's lifetime, never below 30 seconds.</summary>
         internal static float FadeWindowSeconds(double lifetimeSeconds)
         {
             return Mathf.Max(30f, (float)(lifetimeSeconds * 0.025d));
@@ -175,7 +175,7 @@ namespace CrimsonBlood
         private string lastEvent = "none";
         private Camera cachedMainCamera;
         // Bandage audio source + clip (lazy-loaded)
-        private AudioSource bandageAudioSource;
+        private AudioSource localAudioSource;
         private AudioClip bandageAudioClip;
         private AudioClip swordHitAudioClip;
         private AudioClip axeHitAudioClip;
@@ -872,7 +872,7 @@ namespace CrimsonBlood
             visualRoot.gameObject.hideFlags = HideFlags.HideAndDontSave;
             PrepareTexturesAndMaterials();
             PrewarmPools();
-            EnsureBandageAudioSource();
+            EnsureLocalAudioSource();
             BeginLoadBandageAudioIfNeeded();
             BeginLoadPlayerHitAudioIfNeeded();
             packFx = new CrimsonPackFx(this, Logger);
@@ -893,12 +893,12 @@ namespace CrimsonBlood
             externalAssetsLoaded = false;
             activeAssetDirectory = string.Empty;
 
-            bool loadedSprays = false;
+            bool loadedExternalSet = false;
             if (useExternalAssetTextures.Value)
             {
                 string root = string.IsNullOrWhiteSpace(assetRootFolder.Value) ? "assets" : assetRootFolder.Value.Trim();
                 activeAssetDirectory = Path.Combine(pluginDirectory ?? string.Empty, root);
-                loadedSprays = TryLoadExternalTextureSet(activeAssetDirectory);
+                loadedExternalSet = TryLoadExternalTextureSet(activeAssetDirectory);
             }
 
             int externalBurstCount = burstTextures.Count;
@@ -914,7 +914,7 @@ namespace CrimsonBlood
             ownedMaterials.Add(quadMaterial);
             if (trailTextures.Count == 0) trailTextures.Add(fallbackTrailTexture);
 
-            string mode = loadedSprays ? "EXTERNAL" : externalAssetsLoaded ? "PARTIAL" : "FALLBACK";
+            string mode = loadedExternalSet ? "EXTERNAL" : externalAssetsLoaded ? "PARTIAL" : "FALLBACK";
             assetLoadSummary = "assetMode=" + mode
                 + " | root=" + (string.IsNullOrEmpty(activeAssetDirectory) ? "not-requested" : activeAssetDirectory)
                 + " | externalBurst=" + externalBurstCount
@@ -1148,14 +1148,14 @@ namespace CrimsonBlood
             bodyMarkPool.Add(mark);
         }
 
-        private void EnsureBandageAudioSource()
+        private void EnsureLocalAudioSource()
         {
-            if (bandageAudioSource != null) return;
-            bandageAudioSource = gameObject.GetComponent<AudioSource>();
-            if (bandageAudioSource == null) bandageAudioSource = gameObject.AddComponent<AudioSource>();
-            bandageAudioSource.playOnAwake = false;
-            bandageAudioSource.loop = false;
-            bandageAudioSource.spatialBlend = 0f;
+            if (localAudioSource != null) return;
+            localAudioSource = gameObject.GetComponent<AudioSource>();
+            if (localAudioSource == null) localAudioSource = gameObject.AddComponent<AudioSource>();
+            localAudioSource.playOnAwake = false;
+            localAudioSource.loop = false;
+            localAudioSource.spatialBlend = 0f;
         }
 
         private static GameObject CreateQuadObject()
@@ -1685,8 +1685,8 @@ namespace CrimsonBlood
         private static float SqrDistanceToSegment(Vector3 point, Vector3 start, Vector3 end)
         {
             Vector3 segment = end - start;
-            float length = segment.sqrMagnitude;
-            float along = length > MinimumDirectionMagnitude ? Mathf.Clamp01(Vector3.Dot(point - start, segment) / length) : 0f;
+            float lengthSquared = segment.sqrMagnitude;
+            float along = lengthSquared > MinimumDirectionMagnitude ? Mathf.Clamp01(Vector3.Dot(point - start, segment) / lengthSquared) : 0f;
             return (point - (start + segment * along)).sqrMagnitude;
         }
 
@@ -2017,10 +2017,10 @@ namespace CrimsonBlood
         private void PlayBandageAudio()
         {
             if (enableBandageAudio == null || !enableBandageAudio.Value) return;
-            EnsureBandageAudioSource();
+            EnsureLocalAudioSource();
             BeginLoadBandageAudioIfNeeded();
-            if (bandageAudioSource == null || bandageAudioClip == null) return;
-            bandageAudioSource.PlayOneShot(bandageAudioClip, Mathf.Clamp01(bandageAudioVolume == null ? 0.9f : bandageAudioVolume.Value));
+            if (localAudioSource == null || bandageAudioClip == null) return;
+            localAudioSource.PlayOneShot(bandageAudioClip, Mathf.Clamp01(bandageAudioVolume == null ? 0.9f : bandageAudioVolume.Value));
         }
 
         private void TryPlayPlayerHitSound(HitData hit)
@@ -2033,16 +2033,16 @@ namespace CrimsonBlood
                 playerHitSoundsSkipped++;
                 return;
             }
-            EnsureBandageAudioSource();
+            EnsureLocalAudioSource();
             BeginLoadPlayerHitAudioIfNeeded();
             AudioClip clip = GetPlayerHitAudioClip(kind);
-            if (bandageAudioSource == null || clip == null)
+            if (localAudioSource == null || clip == null)
             {
                 playerHitSoundsSkipped++;
                 return;
             }
             nextPlayerHitSoundTime = Time.unscaledTime + 0.16f;
-            bandageAudioSource.PlayOneShot(clip, Mathf.Clamp01(playerHitSoundVolume == null ? 0.9f : playerHitSoundVolume.Value));
+            localAudioSource.PlayOneShot(clip, Mathf.Clamp01(playerHitSoundVolume == null ? 0.9f : playerHitSoundVolume.Value));
             playerHitSoundsPlayed++;
         }
 
@@ -2234,10 +2234,10 @@ namespace CrimsonBlood
                 float widthJitter = UnityEngine.Random.Range(category == DamageCategory.Blunt ? -0.78f : -0.44f, category == DamageCategory.Blunt ? 0.78f : 0.44f);
                 float upJitter = UnityEngine.Random.Range(-0.06f, 0.30f);
                 Vector3 direction = (sprayDirection + across * widthJitter + Vector3.up * upJitter).normalized;
-                float size = speed * UnityEngine.Random.Range(0.84f, 1.24f);
+                float streakSpeed = speed * UnityEngine.Random.Range(0.84f, 1.24f);
                 float thickness = Mathf.Lerp(0.028f, 0.078f, severity) * UnityEngine.Random.Range(0.85f, 1.18f);
                 float lifetime = Mathf.Max(0.06f, streakLifetime.Value) * UnityEngine.Random.Range(0.88f, 1.15f);
-                Vector3 velocity = direction * size + Vector3.up * verticalGravity;
+                Vector3 velocity = direction * streakSpeed + Vector3.up * verticalGravity;
                 if (category == DamageCategory.Pierce) { velocity *= 1.16f; thickness *= 0.84f; }
                 else if (category == DamageCategory.Blunt)
                 {
@@ -2279,19 +2279,19 @@ namespace CrimsonBlood
                 if (category == DamageCategory.Pierce) velocity *= 1.15f;
                 else if (category == DamageCategory.Blunt) velocity *= 1.10f;
                 else if (category == DamageCategory.Fire || category == DamageCategory.Poison) velocity *= 0.72f;
-                float gravityDelay = Mathf.Lerp(MinimumImpactCooldown, 0.105f, severity) * UnityEngine.Random.Range(0.70f, 1.30f) * 1.12f;
+                float dropletScale = Mathf.Lerp(0.03f, 0.105f, severity) * UnityEngine.Random.Range(0.70f, 1.30f) * 1.12f;
                 float lifetime = Mathf.Max(0.22f, dropletLifetime.Value) * UnityEngine.Random.Range(0.74f, 1.18f) * 1.10f;
                 if (groundedLethal) lifetime = Mathf.Min(lifetime, 0.62f);
-                float size = Mathf.Lerp(MaximumImpactCooldown, heavyImpact ? 1.55f : 1.18f, severity) * UnityEngine.Random.Range(0.82f, 1.20f);
+                float landingScale = Mathf.Lerp(0.75f, heavyImpact ? 1.55f : 1.18f, severity) * UnityEngine.Random.Range(0.82f, 1.20f);
                 if (category == DamageCategory.Blunt && heavyImpact)
                 {
                     float burstMultiplier = Mathf.Clamp(bluntBurstSizeMultiplier.Value, 1f, 2.5f);
                     float splatMultiplier = Mathf.Clamp(bluntSplatSizeMultiplier.Value, 1f, 2.5f);
-                    gravityDelay *= Mathf.Lerp(1.05f, burstMultiplier, 0.52f);
+                    dropletScale *= Mathf.Lerp(1.05f, burstMultiplier, 0.52f);
                     lifetime *= Mathf.Clamp(bluntLifetimeMultiplier.Value, 1f, 2.5f);
-                    size *= splatMultiplier;
+                    landingScale *= splatMultiplier;
                 }
-                GetDroplet().Activate(owner, source, velocity, gravityDelay, lifetime, size, color, GetRandomDropletTexture(), UnityEngine.Random.Range(0f, 360f));
+                GetDroplet().Activate(owner, source, velocity, dropletScale, lifetime, landingScale, color, GetRandomDropletTexture(), UnityEngine.Random.Range(0f, 360f));
                 dropletsSpawned++;
             }
         }
@@ -2309,7 +2309,7 @@ namespace CrimsonBlood
             }
             if (!AllowWallMarks) return;
 
-            float wallProbe = immediateWallProbeDistance == null ? 1.35f : Mathf.Clamp(immediateWallProbeDistance.Value, 0.25f, 3.0f);
+            float wallProbeDistance = immediateWallProbeDistance == null ? 1.35f : Mathf.Clamp(immediateWallProbeDistance.Value, 0.25f, 3.0f);
             Vector3 horizontalDirection = preferredWallDirection;
             horizontalDirection.y = 0f;
             if (horizontalDirection.sqrMagnitude < MinimumDirectionMagnitude)
@@ -2330,7 +2330,7 @@ namespace CrimsonBlood
             for (int i = 0; i < wallProbes.Length; i++)
             {
                 RaycastHit wallHit;
-                if (!TryFindSurface(owner, probeOrigin, wallProbes[i], wallProbe, out wallHit)) continue;
+                if (!TryFindSurface(owner, probeOrigin, wallProbes[i], wallProbeDistance, out wallHit)) continue;
                 if (wallHit.normal.y > 0.54f) continue;
                 if (IsCharacterSurface(wallHit.collider)) continue;
                 CreateSurfaceSplat(wallHit.point, wallHit.normal, size * 0.82f, color, null);
@@ -2366,8 +2366,8 @@ namespace CrimsonBlood
             Material decal = packFx != null ? packFx.PickSurfaceDecal() : null;
             if (decal != null) color = packFx.DecalTint(decal, color);
             float lifetime = SurfaceSplatLifetimeInGameDays;
-            // Spread over a fixed real-second window; aging itself stays in-game driven.
-            float spreadSeconds = Mathf.Max(8f, lifetime * DefaultValheimRealSecondsPerDay);
+            // A fixed real-second lifetime for when the world clock can't be read; aging itself stays in-game driven.
+            float fallbackLifetimeSeconds = Mathf.Max(8f, lifetime * DefaultValheimRealSecondsPerDay);
             double lifetimeWorldSeconds = lifetime * WorldSecondsPerDay;
             double worldNow;
             if (!TryGetWorldTimeSeconds(out worldNow))
@@ -2377,7 +2377,7 @@ namespace CrimsonBlood
                 worldNow = -1d;
                 lifetimeWorldSeconds = 0d;
             }
-            splat.Activate(visualRoot, worldPosition, normal, size, spreadSeconds, worldNow, lifetimeWorldSeconds,
+            splat.Activate(visualRoot, worldPosition, normal, size, fallbackLifetimeSeconds, worldNow, lifetimeWorldSeconds,
                 color, GetRandomSplatTexture(), UnityEngine.Random.Range(0f, 360f), decal);
             splatsSpawned++;
         }

@@ -690,8 +690,8 @@ namespace CrimsonBlood
             texture = startTexture;
             ActivatedAt = Time.time;
             Vector3 normal = outwardNormal.sqrMagnitude > 0.0001f ? outwardNormal.normalized : Vector3.forward;
-            float stopOffset = plugin == null ? 0.006f : plugin.SurfaceOffset;
-            transform.position = worldPosition + normal * stopOffset;
+            float surfaceOffset = plugin == null ? 0.006f : plugin.SurfaceOffset;
+            transform.position = worldPosition + normal * surfaceOffset;
             Vector3 forwardReference = packMode ? Vector3.back : Vector3.forward;
             transform.rotation = Quaternion.FromToRotation(forwardReference, normal) * Quaternion.Euler(0f, 0f, rotationDegrees);
             ApplyWorldScale(settledSize * 0.35f);

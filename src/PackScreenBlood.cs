@@ -187,7 +187,7 @@ namespace CrimsonBlood
                 return;
             }
 
-            float restart = Mathf.Max(
+            float restartAlpha = Mathf.Max(
                 Mathf.Clamp01(alpha), activeIndex >= 0 ? currentAlpha : 0f);
             if (activeIndex >= 0 && activeIndex != pick)
             {
@@ -199,8 +199,8 @@ namespace CrimsonBlood
             variant.SetActive(true);
             activeIndex = pick;
             lastIndex = pick;
-            startAlpha = restart;
-            currentAlpha = restart;
+            startAlpha = restartAlpha;
+            currentAlpha = restartAlpha;
             fadeElapsed = 0f;
             fadeSeconds = Mathf.Max(0.05f, fadeTime);
             groups[pick].alpha = currentAlpha;

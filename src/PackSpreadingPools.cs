@@ -89,8 +89,8 @@ namespace CrimsonBlood
             tilesX = Mathf.Clamp(tilesX, 1, 16);
             tilesY = Mathf.Clamp(tilesY, 1, 16);
             UnityEngine.Mesh[] meshes = new UnityEngine.Mesh[tilesX * tilesY];
-            float tile = 1f / tilesX;
-            float row = 1f / tilesY;
+            float cellWidth = 1f / tilesX;
+            float cellHeight = 1f / tilesY;
             // Half-texel inset keeps neighbouring cells from bleeding into each other.
             float inset = 0.5f / Mathf.Max(64, sheetPixels);
             UnityEngine.Vector3[] vertices = new UnityEngine.Vector3[]
@@ -118,11 +118,11 @@ namespace CrimsonBlood
             for (int index = 0; index < meshes.Length; index++)
             {
                 int column = index % tilesX;
-                int slice = index / tilesX;
-                float u0 = (column * tile) + inset;
-                float u1 = ((column + 1) * tile) - inset;
-                float v1 = 1f - (slice * row) - inset;
-                float v0 = 1f - ((slice + 1) * row) + inset;
+                int rowIndex = index / tilesX;
+                float u0 = (column * cellWidth) + inset;
+                float u1 = ((column + 1) * cellWidth) - inset;
+                float v1 = 1f - (rowIndex * cellHeight) - inset;
+                float v0 = 1f - ((rowIndex + 1) * cellHeight) + inset;
                 UnityEngine.Mesh mesh = new UnityEngine.Mesh();
                 mesh.name = "CrimsonBlood_PoolCell_" + index;
                 mesh.hideFlags = UnityEngine.HideFlags.HideAndDontSave;

@@ -125,12 +125,12 @@ namespace CrimsonBlood
                 return;
             }
 
-            bool cheapFrame = ((Time.frameCount + frameOffset) % SettledFrameInterval) == 0;
+            bool staggerFrame = ((Time.frameCount + frameOffset) % SettledFrameInterval) == 0;
 
             // Every frame until the spread has set. After that a stain is
             // still, and only re-checks its life and fade at the stagger
             // cadence.
-            if (settled && !cheapFrame)
+            if (settled && !staggerFrame)
             {
                 return;
             }
@@ -138,20 +138,20 @@ namespace CrimsonBlood
             // World-time first. If the world clock cannot be read this call
             // falls back to wall time.
             float remainingLifetimeSeconds;
-            double remainingWorldLifetimeSeconds;
+            double worldNowSeconds;
             float fadeWindowSeconds;
-            if (usesWorldTimeLifetime && plugin.TryGetWorldTimeSeconds(out remainingWorldLifetimeSeconds))
+            if (usesWorldTimeLifetime && plugin.TryGetWorldTimeSeconds(out worldNowSeconds))
             {
-                double overshootSeconds = worldExpiryTime - remainingWorldLifetimeSeconds;
-                if (overshootSeconds <= 0d)
+                double remainingWorldSeconds = worldExpiryTime - worldNowSeconds;
+                if (remainingWorldSeconds <= 0d)
                 {
                     Deactivate();
                     return;
                 }
 
-                remainingLifetimeSeconds = overshootSeconds > float.MaxValue
+                remainingLifetimeSeconds = remainingWorldSeconds > float.MaxValue
                     ? float.MaxValue
-                    : (float)overshootSeconds;
+                    : (float)remainingWorldSeconds;
                 fadeWindowSeconds = CrimsonBloodPlugin.FadeWindowSeconds(worldLifetimeSeconds);
             }
             else
@@ -189,7 +189,7 @@ namespace CrimsonBlood
 
             // Distance cull, again only on the stagger cadence: renderer
             // enablement does not need every-frame answers.
-            if (meshRenderer != null && cheapFrame)
+            if (meshRenderer != null && staggerFrame)
             {
                 meshRenderer.enabled = plugin.ShouldRenderEffectAt(transform.position, true);
             }

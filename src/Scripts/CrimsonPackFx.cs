@@ -739,9 +739,9 @@ namespace CrimsonBlood
                 {
                     return "Hud has no parent Canvas";
                 }
-                Canvas root0 = root.rootCanvas != null ? root.rootCanvas : root;
-                return "Hud root canvas '" + root0.name + "' renderMode=" + root0.renderMode
-                       + " sortingOrder=" + root0.sortingOrder
+                Canvas rootCanvas = root.rootCanvas != null ? root.rootCanvas : root;
+                return "Hud root canvas '" + rootCanvas.name + "' renderMode=" + rootCanvas.renderMode
+                       + " sortingOrder=" + rootCanvas.sortingOrder
                        + " (screen blood: ScreenSpaceOverlay, sortingOrder=" + PackScreenBlood.CanvasSortingOrder + ")";
             }
             catch (Exception exception)
