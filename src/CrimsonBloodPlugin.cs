@@ -159,6 +159,7 @@ namespace CrimsonBlood
         private readonly Dictionary<int, float> nextAllowedImpactTime = new Dictionary<int, float>();
         private readonly Dictionary<Character, BleedState> bleedingActors = new Dictionary<Character, BleedState>();
         private readonly List<Character> bleedingActorsToRemove = new List<Character>();
+        private readonly List<Character> nullBleedKeysToRemove = new List<Character>();
         private readonly Dictionary<Character, List<CrimsonBloodBodyMark>> bodyMarksByTarget = new Dictionary<Character, List<CrimsonBloodBodyMark>>();
         private readonly Queue<string> recentEvents = new Queue<string>();
         private readonly Queue<string> recentVanillaEffectRoots = new Queue<string>();
@@ -1866,12 +1867,12 @@ namespace CrimsonBlood
 
         private void PruneNullBleedKeys()
         {
-            bleedingActorsToRemove.Clear();
+            nullBleedKeysToRemove.Clear();
             foreach (KeyValuePair<Character, BleedState> pair in bleedingActors)
             {
-                if (pair.Key == null) bleedingActorsToRemove.Add(pair.Key);
+                if (pair.Key == null) nullBleedKeysToRemove.Add(pair.Key);
             }
-            for (int i = 0; i < bleedingActorsToRemove.Count; i++) bleedingActors.Remove(bleedingActorsToRemove[i]);
+            for (int i = 0; i < nullBleedKeysToRemove.Count; i++) bleedingActors.Remove(nullBleedKeysToRemove[i]);
         }
 
         private void HandleBandageInput(bool inputBlocked)
